@@ -1,0 +1,11 @@
+namespace DalvaTor.Managers
+{
+    /// <summary>
+    /// The icon of a notification balloon.
+    /// </summary>
+    public enum NotificationType
+    {
+        Information,
+        Error
+    }
+}
