@@ -6,7 +6,8 @@ namespace DalvaTor.Managers
     {
         public void SaveSetting(string app_name, string name, object value, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
-            GetRegistryKey(app_name, registryHive).SetValue(name, value);
+            using (var key = GetRegistryKey(app_name, registryHive))
+                key.SetValue(name, value);
         }
         public void SaveSetting(string name, object value, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
@@ -14,7 +15,8 @@ namespace DalvaTor.Managers
         }
         public object GetSetting(string app_name, string name, object default_value, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
-            return GetRegistryKey(app_name, registryHive).GetValue(name, default_value);
+            using (var key = GetRegistryKey(app_name, registryHive))
+                return key.GetValue(name, default_value);
         }
         public object GetSetting(string name, object default_value, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
@@ -22,12 +24,14 @@ namespace DalvaTor.Managers
         }
         public void DeleteSetting(string app_name, string name, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
-            var key = GetRegistryKey(app_name, registryHive);
-            try
+            using (var key = GetRegistryKey(app_name, registryHive))
             {
-                key.DeleteValue(name);
+                try
+                {
+                    key.DeleteValue(name);
+                }
+                catch { }
             }
-            catch { }
         }
         public void DeleteSetting(string name, RegistryHive registryHive = RegistryHive.CurrentUser)
         {
@@ -36,17 +40,18 @@ namespace DalvaTor.Managers
 
         /// <summary>
         /// Returns HKCU or HKLM Software\&lt;appName&gt;, creating it when absent. Any other hive
-        /// falls back to HKCU. HKLM needs write access, and the keys are never disposed.
+        /// falls back to HKCU. HKLM needs write access. The caller disposes the returned key.
         /// </summary>
         private RegistryKey GetRegistryKey(string appName, RegistryHive registryHive = RegistryHive.LocalMachine)
         {
-            var key = Registry.CurrentUser.OpenSubKey("Software", true);
+            RegistryKey key;
 
-            if (registryHive == RegistryHive.CurrentUser)
-                key = Registry.CurrentUser.OpenSubKey("Software", true);
-            else if (registryHive == RegistryHive.LocalMachine)
+            if (registryHive == RegistryHive.LocalMachine)
                 key = Registry.LocalMachine.OpenSubKey("Software", true);
-            return key.CreateSubKey(appName);
+            else
+                key = Registry.CurrentUser.OpenSubKey("Software", true);
+            using (key)
+                return key.CreateSubKey(appName);
         }
     }
 }

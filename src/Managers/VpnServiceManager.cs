@@ -12,30 +12,33 @@ namespace DalvaTor.Managers
     {
         public void Connect()
         {
-            ServiceController serviceController = new ServiceController(Constants.DefaultServiceName);
-
-            if (serviceController.Status != ServiceControllerStatus.Stopped)
+            using (ServiceController serviceController = new ServiceController(Constants.DefaultServiceName))
             {
-                // Any state other than Stopped, including StartPending, is treated as running.
-                // ExecuteCommand can still throw if the service is not ready.
-                serviceController.ExecuteCommand(128);
-            }
-            else
-            {
-                ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                {
+                    // Any state other than Stopped, including StartPending, is treated as running.
+                    // ExecuteCommand can still throw if the service is not ready.
+                    serviceController.ExecuteCommand(128);
+                }
+                else
+                {
+                    ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
+                }
             }
         }
 
         public void Disconnect()
         {
-            ServiceController serviceController = new ServiceController(Constants.DefaultServiceName);
-            if (serviceController.Status != ServiceControllerStatus.Stopped)
+            using (ServiceController serviceController = new ServiceController(Constants.DefaultServiceName))
             {
-                serviceController.ExecuteCommand(255);
-            }
-            else
-            {
-                ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                {
+                    serviceController.ExecuteCommand(255);
+                }
+                else
+                {
+                    ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
+                }
             }
         }
 
@@ -45,34 +48,36 @@ namespace DalvaTor.Managers
         /// </summary>
         public void EnableInterface(bool enable, bool notify = true)
         {
-            ServiceController serviceController = new ServiceController(Constants.DefaultServiceName);
-            if (serviceController.Status != ServiceControllerStatus.Stopped)
+            using (ServiceController serviceController = new ServiceController(Constants.DefaultServiceName))
             {
-                if (enable)
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
                 {
-                    // Code 144 brings the interface back up and code 136 blocks it.
-                    serviceController.ExecuteCommand(144);
-                    // Restoring internet clears the standing kill-switch alert.
-                    ApplicationManagers.Instance.NotificationsManager.CloseSticky();
-                    if (notify)
+                    if (enable)
                     {
-                        ApplicationManagers.Instance.NotificationsManager.ShowNotification("Internet access restored", NotificationType.Information);
+                        // Code 144 brings the interface back up and code 136 blocks it.
+                        serviceController.ExecuteCommand(144);
+                        // Restoring internet clears the standing kill-switch alert.
+                        ApplicationManagers.Instance.NotificationsManager.CloseSticky();
+                        if (notify)
+                        {
+                            ApplicationManagers.Instance.NotificationsManager.ShowNotification("Internet access restored", NotificationType.Information);
+                        }
+                    }
+                    else
+                    {
+                        serviceController.ExecuteCommand(136);
+
+                        // Tell the user their traffic is blocked and that it isn't a bug.
+                        ApplicationManagers.Instance.NotificationsManager.ShowSticky(
+                            "Internet blocked",
+                            "The VPN dropped. Traffic is blocked while DalvaTor reconnects. To restore " +
+                            "access, turn the kill switch off from the tray menu or Connection settings.");
                     }
                 }
-                else
+                else if (notify)
                 {
-                    serviceController.ExecuteCommand(136);
-
-                    // Tell the user their traffic is blocked and that it isn't a bug.
-                    ApplicationManagers.Instance.NotificationsManager.ShowSticky(
-                        "Internet blocked",
-                        "The VPN dropped. Traffic is blocked while DalvaTor reconnects. To restore " +
-                        "access, turn the kill switch off from the tray menu or Connection settings.");
+                    ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
                 }
-            }
-            else if (notify)
-            {
-                ApplicationManagers.Instance.NotificationsManager.ShowNotification("Connection service is not running", NotificationType.Error);
             }
         }
     }

@@ -43,13 +43,17 @@ namespace DalvaTor.ViewModels
           {
               CommandAction = () =>
               {
-                  // Failures are swallowed so a stopped or unreachable service cannot crash the
+                  // Failures are shown, not thrown, so an unreachable service cannot crash the
                   // tray menu.
                   try
                   {
                       ApplicationManagers.Instance.VpnServiceManager.EnableInterface(true);
                   }
-                  catch { }
+                  catch
+                  {
+                      ApplicationManagers.Instance.NotificationsManager.ShowNotification(
+                      "Internet access could not be restored", NotificationType.Error);
+                  }
               }
           };
 
