@@ -23,15 +23,15 @@ namespace DalvaTor.Managers
         {
             // Matches by description substring, case-sensitive, and requires the interface to be
             // Up.
-            NetworkInterface adapter = GetTapNetAdapter(nic => (nic.Description.IndexOf("TAP-Windows") >= 0
-                                                     || nic.Description.IndexOf("DalvaTor") >= 0)
+            NetworkInterface adapter = GetTapNetAdapter(nic => (nic.Description.IndexOf(Constants.TapAdapterName) >= 0
+                                                     || nic.Description.IndexOf(Constants.VPN_CONNECTION_NAME) >= 0)
                                                      && nic.OperationalStatus == OperationalStatus.Up);
             return adapter != null;
         }
 
         public bool IsTapNetAdapterExist()
         {
-            NetworkInterface adapter = GetTapNetAdapter(nic => nic.Description.IndexOf("TAP-Windows") >= 0);
+            NetworkInterface adapter = GetTapNetAdapter(nic => nic.Description.IndexOf(Constants.TapAdapterName) >= 0);
             return adapter != null;
         }
 
@@ -78,8 +78,8 @@ namespace DalvaTor.Managers
                             string provider = instance.GetValue("ProviderName") as string;
                             // An entry is skipped only when neither DriverDesc nor ProviderName
                             // mentions TAP-Windows. The first entry with a parseable version wins.
-                            if ((desc == null || desc.IndexOf("TAP-Windows", StringComparison.OrdinalIgnoreCase) < 0)
-                                && (provider == null || provider.IndexOf("TAP-Windows", StringComparison.OrdinalIgnoreCase) < 0))
+                            if ((desc == null || desc.IndexOf(Constants.TapAdapterName, StringComparison.OrdinalIgnoreCase) < 0)
+                                && (provider == null || provider.IndexOf(Constants.TapAdapterName, StringComparison.OrdinalIgnoreCase) < 0))
                                 continue;
 
                             Version version;

@@ -84,7 +84,7 @@ namespace DalvaTor.WebView
 
         private System.Windows.Threading.DispatcherTimer _connectivityTimer;
         private int _connectingTicks;
-        private int _connectLimitTicks = 31;
+        private int _connectLimitTicks = Constants.VPN_CONNECT_LIMIT_TIME;
 
         public PeachJSBridge(CoreWebView2 webView)
         {
@@ -386,7 +386,7 @@ namespace DalvaTor.WebView
             _connectivityTimer = new System.Windows.Threading.DispatcherTimer(
                 System.Windows.Threading.DispatcherPriority.Background)
             {
-                Interval = TimeSpan.FromSeconds(1),
+                Interval = TimeSpan.FromSeconds(Constants.VPNConnectCheckIntervalSec),
             };
             _connectivityTimer.Tick += OnConnectivityTick;
             _connectivityTimer.Start();
@@ -514,9 +514,9 @@ namespace DalvaTor.WebView
                     if (adapter.OperationalStatus != OperationalStatus.Up)
                         continue;
                     string description = adapter.Description ?? string.Empty;
-                    if (description.IndexOf("TAP-Windows",
+                    if (description.IndexOf(Constants.TapAdapterName,
                             StringComparison.OrdinalIgnoreCase) >= 0
-                        || description.IndexOf(RunRegistryValueName,
+                        || description.IndexOf(Constants.VPN_CONNECTION_NAME,
                             StringComparison.OrdinalIgnoreCase) >= 0)
                         return true;
                 }
@@ -543,9 +543,9 @@ namespace DalvaTor.WebView
                     if (adapter.OperationalStatus != OperationalStatus.Up)
                         continue;
                     string description = adapter.Description ?? string.Empty;
-                    if (description.IndexOf("TAP-Windows",
+                    if (description.IndexOf(Constants.TapAdapterName,
                             StringComparison.OrdinalIgnoreCase) < 0
-                        && description.IndexOf(RunRegistryValueName,
+                        && description.IndexOf(Constants.VPN_CONNECTION_NAME,
                             StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
                     var v4 = adapter.GetIPProperties()?.GetIPv4Properties();
@@ -567,7 +567,7 @@ namespace DalvaTor.WebView
         {
             try
             {
-                string name = "openvpn.exe";
+                string name = Constants.OpenVpnProcessName;
                 if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     name = name.Substring(0, name.Length - 4);
                 return Process.GetProcessesByName(name).Length > 0;
