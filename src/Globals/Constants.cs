@@ -33,16 +33,16 @@ namespace DalvaTor.Globals
         /// <summary>
         /// Throws if VPNSettings has not been set yet in RuntimeSettingsModel.
         /// </summary>
-        private static string usuffix => ApplicationModels.Instance.RuntimeSettingsModel.VPNSettings.UName;
-        private static string psuffix => ApplicationModels.Instance.RuntimeSettingsModel.VPNSettings.Passwd;
+        private static string userNameSuffix => ApplicationModels.Instance.RuntimeSettingsModel.VPNSettings.UName;
+        private static string passwordSuffix => ApplicationModels.Instance.RuntimeSettingsModel.VPNSettings.Passwd;
         /// <summary>
         /// The user name is the client hash plus the configured suffix.
         /// </summary>
-        public static string ovpnu => ApplicationManagers.Instance.ApiCommunicationManager.ApiClientHash + usuffix;
+        public static string OpenVpnUserName => ApplicationManagers.Instance.ApiCommunicationManager.ApiClientHash + userNameSuffix;
         /// <summary>
         /// The password is the client hash plus the suffix, Base64-encoded as a whole.
         /// </summary>
-        public static string ovpnp => EncodingUtils.Base64Encode(ApplicationManagers.Instance.ApiCommunicationManager.ApiClientHash + psuffix);
+        public static string OpenVpnPassword => EncodingUtils.Base64Encode(ApplicationManagers.Instance.ApiCommunicationManager.ApiClientHash + passwordSuffix);
 
 
         public const string APP_NAME = "DalvaTor";

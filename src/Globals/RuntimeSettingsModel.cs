@@ -9,7 +9,7 @@ namespace DalvaTor.Globals
         /// <summary>
         /// Keyed by Protocol so each transport choice maps to its port and proto settings.
         /// </summary>
-        public Dictionary<Protocol, ProtocolSettings> ProtocolSettins { get; set; }
+        public Dictionary<Protocol, ProtocolSettings> ProtocolSettings { get; set; }
         public VPNSettings VPNSettings { get; set; }
         public AppUpdate AppUpdateSettings { get; set; }
 

@@ -9,7 +9,8 @@ namespace DalvaTor.Managers
     {
         /// <summary>
         /// This client's hash: the same DeviceIdentifier.Hash that the web UI gets from the bridge's
-        /// getDeviceIdentifier. Constants.ovpnu and ovpnp build the VPN login on it.
+        /// getDeviceIdentifier. Constants.OpenVpnUserName and OpenVpnPassword build the VPN login on
+        /// it.
         /// </summary>
         public string ApiClientHash => DeviceIdentifier.Hash;
     }

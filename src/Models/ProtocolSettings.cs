@@ -3,7 +3,7 @@ using DalvaTor.Globals;
 namespace DalvaTor.Models
 {
     /// <summary>
-    /// One entry per Protocol in RuntimeSettingsModel.ProtocolSettins, with the port and transport
+    /// One entry per Protocol in RuntimeSettingsModel.ProtocolSettings, with the port and transport
     /// used for that protocol.
     /// </summary>
     public class ProtocolSettings

@@ -15,9 +15,9 @@ namespace DalvaTor.WebView
         #region Write
         /// <summary>
         /// Keeps the received login and crypto options in RuntimeSettingsModel.VPNSettings, then
-        /// writes the configuration to Constants.CONF_FILE_NAME and the login that Constants.ovpnu
-        /// and ovpnp derive from them to Constants.AUTH_CONF_FILE_NAME. A line whose value is empty
-        /// is left out.
+        /// writes the configuration to Constants.CONF_FILE_NAME and the login that
+        /// Constants.OpenVpnUserName and OpenVpnPassword derive from them to
+        /// Constants.AUTH_CONF_FILE_NAME. A line whose value is empty is left out.
         /// </summary>
         public static void Write(VPNConfigDto config)
         {
@@ -60,7 +60,7 @@ namespace DalvaTor.WebView
             // Both files lie in the same Temp folder.
             Directory.CreateDirectory(Path.GetDirectoryName(Constants.CONF_FILE_NAME));
             File.WriteAllText(Constants.CONF_FILE_NAME, conf.ToString());
-            File.WriteAllLines(Constants.AUTH_CONF_FILE_NAME, new[] { Constants.ovpnu, Constants.ovpnp });
+            File.WriteAllLines(Constants.AUTH_CONF_FILE_NAME, new[] { Constants.OpenVpnUserName, Constants.OpenVpnPassword });
         }
 
         private static void AppendOption(StringBuilder conf, string name, string value)
