@@ -29,7 +29,7 @@ namespace DalvaTor.Globals
         public static readonly string CONF_FILE_NAME = Path.Combine(BASE_FOLDER_PATH_APP, "Temp", "c.tmp");
         public static readonly string AUTH_CONF_FILE_NAME = Path.Combine(BASE_FOLDER_PATH_APP, "Temp", "a.tmp");
         public static readonly string DISCONNECT_BAT_FILE_NAME = Path.Combine(BASE_EXECUTED_FOLDER_PATH, "disconnect.bat");
-        public static readonly string TAP_INSTALL_FILE = Path.Combine("TapInstall.bat");
+        public static readonly string TAP_INSTALL_FILE = "TapInstall.bat";
         /// <summary>
         /// Throws if VPNSettings has not been set yet in RuntimeSettingsModel.
         /// </summary>
